@@ -39,6 +39,11 @@ namespace OCAPIServer
         /// header.
         /// </summary>
         protected uint m_nWtfReserved;
+        /// <summary>
+        /// Command ID and payload length of the last received start packet.
+        /// </summary>
+        protected ushort m_nCmdID;
+        protected int m_nContentLength;
         protected byte[] m_WorkBuffer;
 
         private bool m_bDisposed;
@@ -259,7 +264,7 @@ namespace OCAPIServer
             uint outReturnedBufSz = DispatchPacketByFunctionID(nCommandID, out outReturnedBuf);
             // The reply carries the request's command ID and the Reserved value from the received
             // start packet.
-            PreparePackets(outReturnedBuf, outReturnedBufSz, nCommandID , m_nWtfReserved);
+            PreparePackets(outReturnedBuf, outReturnedBufSz, m_nCmdID , m_nWtfReserved);
         }
 
         /// <summary>
@@ -427,6 +432,8 @@ namespace OCAPIServer
             // Length is unsigned. Values above int.MaxValue, such as 0x80000000, turn negative
             // here and are rejected by the <= 0 check.
             nContentLength = (int)header.Length;
+            m_nContentLength = nContentLength;
+            m_nCmdID = header.CmdID;
             m_nWtfReserved = header.Reserved;
             if (nContentLength <= 0)
             {
