@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace OCAPIServer
@@ -18,6 +19,7 @@ namespace OCAPIServer
         private static ServerLog m_LogObj = null;
 
         private int m_nLineCount;
+        private object m_LockObj = new object();
 
         public static ServerLog API
         {
@@ -55,8 +57,34 @@ namespace OCAPIServer
         {
         }
 
+        /// <summary>
+        /// Appends the time and the message as one line and raises UILogEvent with it. Calls from
+        /// several threads are written one at a time. After MAX_LOG_COUNT lines the file is rotated.
+        /// </summary>
         public void LogMsg(string szMessage)
         {
+            string szLine = string.Format("{0:yyyy/MM/dd HH:mm:ss.fff} {1}", DateTime.Now, szMessage);
+            lock (m_LockObj)
+            {
+                try
+                {
+                    File.AppendAllText(m_szServerLogPath, szLine + Environment.NewLine);
+                    m_nLineCount++;
+                    if (m_nLineCount >= MAX_LOG_COUNT)
+                    {
+                        LogFileInit();
+                        m_nLineCount = 0;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    File.AppendAllText(m_szServerLogPathErr, szLine + " - " + ex.Message + Environment.NewLine);
+                }
+                if (UILogEvent != null)
+                {
+                    UILogEvent(szLine);
+                }
+            }
         }
       
     }
