@@ -33,5 +33,27 @@ namespace OCAPIServer
                 ServiceStopEvent(this, null);
             }
         }
+
+        /// <summary>
+        /// Hands the whole payload to the controller's kernel. The reply is what the kernel wrote;
+        /// a return of 0 or less gives a bare header.
+        /// </summary>
+        protected override unsafe uint DispatchPacketByFunctionID(uint nFuncID, out byte[] output)
+        {
+            byte[] outBuffer = new byte[m_WorkBuffer.Length];
+            int nRetSz;
+            fixed (byte* pBufferIn = m_WorkBuffer, pBufferOut = outBuffer)
+            {
+                nRetSz = KrnlAPI((Int32)nFuncID, pBufferIn, m_nContentLength, pBufferOut, outBuffer.Length);
+            }
+            if (nRetSz <= 0)
+            {
+                output = null;
+                return 0;
+            }
+            output = new byte[nRetSz];
+            Array.Copy(outBuffer, output, nRetSz);
+            return (uint)nRetSz;
+        }
     }
 }
