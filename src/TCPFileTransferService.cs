@@ -1,6 +1,8 @@
 using System;
 using System.Net.Sockets;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace OCAPIServer
 {
@@ -12,6 +14,34 @@ namespace OCAPIServer
             base(nPortNum)
         {
             m_ServiceName = "File(5572)";
+        }
+
+        /// <summary>
+        /// The request's text is UTF-8 after the function header. Function 1 copies "source;dest",
+        /// overwriting; function 2 replies with the list of a folder's files.
+        /// </summary>
+        protected override uint DispatchPacketByFunctionID(uint nFuncID, out byte[] output)
+        {
+            int nHeaderSz = Marshal.SizeOf(typeof(CTCPFunctionCmdSend_Header));
+            string szText = Encoding.UTF8.GetString(m_WorkBuffer, nHeaderSz, m_nContentLength - nHeaderSz);
+            output = null;
+            switch (nFuncID)
+            {
+                case 1:
+                    string szSourcePath = "";
+                    string szDestPath = "";
+                    if (SeparatePathString(szText, ref szSourcePath, ref szDestPath))
+                    {
+                        File.Copy(szSourcePath, szDestPath, true);
+                    }
+                    break;
+                case 2:
+                    string szAllFilePath = "";
+                    GetAllFilePathInDir(szText, ref szAllFilePath);
+                    output = Encoding.UTF8.GetBytes(szAllFilePath);
+                    break;
+            }
+            return output == null ? 0 : (uint)output.Length;
         }
         /// <summary>
         /// Splits at the first ';'. "a;b;c" gives "a" and "b;c". Without a ';' it returns false and
