@@ -20,10 +20,15 @@ namespace OCAPIServer.Tests
             return Process.Start(info);
         }
 
+        /// <summary>
+        /// Fails when the program had already ended; returns once no process of its name is left.
+        /// </summary>
         internal static void Stop(Process program)
         {
+            Assert.False(program.HasExited);
             program.Kill();
             program.WaitForExit();
+            Assert.True(Wait.Until(() => Process.GetProcessesByName("OCAPIServer").Length == 0));
         }
 
         [Fact]
