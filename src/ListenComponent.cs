@@ -30,6 +30,7 @@ namespace OCAPIServer
         private int m_nMaxAcceptNo;
         private volatile bool m_bStop;
         private Socket m_ListenSocket;
+        private byte[] m_DatagramBuffer = new byte[MAX_DATAGRAM_SIZE];
         /// <summary>
         /// Live services of this listener. Guarded by itself, since service threads remove theirs.
         /// </summary>
@@ -155,10 +156,9 @@ namespace OCAPIServer
 
         private void EchoDatagram()
         {
-            byte[] buffer = new byte[MAX_DATAGRAM_SIZE];
             EndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-            int nRecv = m_ListenSocket.ReceiveFrom(buffer, ref remoteEndPoint);
-            m_ListenSocket.SendTo(buffer, nRecv, SocketFlags.None, remoteEndPoint);
+            int nRecv = m_ListenSocket.ReceiveFrom(m_DatagramBuffer, ref remoteEndPoint);
+            m_ListenSocket.SendTo(m_DatagramBuffer, nRecv, SocketFlags.None, remoteEndPoint);
         }
         #endregion
     }

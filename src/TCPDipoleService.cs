@@ -12,11 +12,16 @@ namespace OCAPIServer
         static unsafe extern int KrnlAPI(Int32 dwCode, byte* pBufferIn, Int32 dwSizeIn, byte* pBufferOut, Int32 dwSizeOut);
         public static event EventHandler ServiceStartEvent;
         public static event EventHandler ServiceStopEvent;
+        /// <summary>
+        /// What the kernel writes, as large as the work buffer.
+        /// </summary>
+        private byte[] m_KrnlOutBuffer;
         
         public TCPDipoleService(int nPortNum):
             base(nPortNum)
         {
             m_ServiceName = "Dipole(5566)";        
+            m_KrnlOutBuffer = new byte[m_WorkBuffer.Length];
         }
 
         public override void Run()
@@ -40,11 +45,10 @@ namespace OCAPIServer
         /// </summary>
         protected override unsafe uint DispatchPacketByFunctionID(uint nFuncID, out byte[] output)
         {
-            byte[] outBuffer = new byte[m_WorkBuffer.Length];
             int nRetSz;
-            fixed (byte* pBufferIn = m_WorkBuffer, pBufferOut = outBuffer)
+            fixed (byte* pBufferIn = m_WorkBuffer, pBufferOut = m_KrnlOutBuffer)
             {
-                nRetSz = KrnlAPI((Int32)nFuncID, pBufferIn, m_nContentLength, pBufferOut, outBuffer.Length);
+                nRetSz = KrnlAPI((Int32)nFuncID, pBufferIn, m_nContentLength, pBufferOut, m_KrnlOutBuffer.Length);
             }
             if (nRetSz <= 0)
             {
@@ -52,7 +56,7 @@ namespace OCAPIServer
                 return 0;
             }
             output = new byte[nRetSz];
-            Array.Copy(outBuffer, output, nRetSz);
+            Array.Copy(m_KrnlOutBuffer, output, nRetSz);
             return (uint)nRetSz;
         }
     }
