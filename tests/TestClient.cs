@@ -24,7 +24,7 @@ namespace OCAPIServer.Tests
         /// </summary>
         public TestClient(int nPort, string szLocalIP = "127.0.0.1")
         {
-            Assert(Wait.Until(() =>
+            bool bConnected = Wait.Until(() =>
             {
                 try
                 {
@@ -37,7 +37,11 @@ namespace OCAPIServer.Tests
                     m_Client.Close();
                     return false;
                 }
-            }), "connect to " + nPort);
+            });
+            if (!bConnected)
+            {
+                throw new TimeoutException("connect to " + nPort);
+            }
             m_Stream = m_Client.GetStream();
             m_Stream.ReadTimeout = 5000;
         }
@@ -100,14 +104,6 @@ namespace OCAPIServer.Tests
         public void Dispose()
         {
             m_Client.Close();
-        }
-
-        private static void Assert(bool bCondition, string szWhat)
-        {
-            if (!bCondition)
-            {
-                throw new TimeoutException(szWhat);
-            }
         }
     }
 
