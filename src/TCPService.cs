@@ -316,21 +316,21 @@ namespace OCAPIServer
         }
 
         /// <summary>
-        /// Returns at once for a socket that is null or not connected. Setting the field to null
-        /// below makes a second call a no-op.
+        /// Returns at once for a null socket. Setting the field to null below makes a second call
+        /// a no-op.
         /// </summary>
         protected void CloseSocket()
         {
             if (m_WorkSocket == null) return;
-            if (!m_WorkSocket.Connected) return;
 
             string remoteIP = RemoteIPEndPoint.Address.ToString();
             string remotePort = RemoteIPEndPoint.Port.ToString();
-            // Shutdown comes before Close so the peer sees an orderly end. A failure in either
-            // step is logged and the next step still runs.
+            // Shutdown comes before Close so the peer sees an orderly end. A socket that an error
+            // such as a reset left unconnected is only closed. A failure in either step is logged
+            // and the next step still runs.
             try
             {
-                m_WorkSocket.Shutdown(SocketShutdown.Both);
+                if (m_WorkSocket.Connected) m_WorkSocket.Shutdown(SocketShutdown.Both);
             }
             catch (SocketException ex)
             {
