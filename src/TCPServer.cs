@@ -12,7 +12,8 @@ namespace OCAPIServer
     public class TCPServer : ServerBase
     {
         /// <summary>
-        /// Guards m_ServiceDictionary, which listener and service threads both change.
+        /// Guards m_ServiceDictionary, which listener and service threads both change, the clearing
+        /// of m_ListenRoutineDictionary and the Dipole client count.
         /// </summary>
         private static Mutex m_mutServiceDic = new Mutex();
         private const int MAX_ACCEPT_NO = 4;
@@ -69,14 +70,20 @@ namespace OCAPIServer
                 keyValPair.Key.RoutineStop();
                 keyValPair.Value.Join();
             }
+            m_mutServiceDic.WaitOne();
             m_ListenRoutineDictionary.Clear();
+            m_mutServiceDic.ReleaseMutex();
             ServerLog.API.LogMsg("all listen routine close done");
 
             //close process service thread            
             m_bServerCloseState = true; //if true then skip close process in remove service event            
-            // The flag set above makes RemoveServiceThread return early, so the dictionary is not
-            // changed during this loop. It is cleared under the mutex afterwards.
-            foreach (var keyValPair in m_ServiceDictionary)
+            // The flag set above makes RemoveServiceThread return early, but a service that passed
+            // that check before may still remove itself, so this loop runs over a copy taken under
+            // the mutex. The dictionary is cleared under the mutex afterwards.
+            m_mutServiceDic.WaitOne();
+            Dictionary<TCPService, MMI_Thread> dicServices = new Dictionary<TCPService, MMI_Thread>(m_ServiceDictionary);
+            m_mutServiceDic.ReleaseMutex();
+            foreach (var keyValPair in dicServices)
             {                
                 keyValPair.Key.Shutdown();
                 keyValPair.Value.Join();                
@@ -112,15 +119,18 @@ namespace OCAPIServer
             // Only Dipole services raise these events. Bit 99 goes to 1 on the first connection
             // and to 0 when the count returns to zero. Example: two clients give 2, and after one
             // leaves the bit stays 1.
+            m_mutServiceDic.WaitOne();
             if (m_ClientNum == 0)
             {
                 Syntec.OpenCNC.Cnc.PLC.SBit[99] = 1;
             }
             m_ClientNum++;
+            m_mutServiceDic.ReleaseMutex();
         }
 
         private void TCPServer_ServiceStopEvent(object sender, EventArgs e)
         {
+            m_mutServiceDic.WaitOne();
             m_ClientNum--;
             if (m_ClientNum == 0)
             {
@@ -128,7 +138,6 @@ namespace OCAPIServer
             }
 
             //close other existing connections from the same ip.
-            m_mutServiceDic.WaitOne();
             TCPService thisService = (TCPService)sender;
 
             // Matches are copied out under the mutex and shut down after it is released. When a
@@ -173,13 +182,13 @@ namespace OCAPIServer
                 return;
             }
 
+            m_mutServiceDic.WaitOne();
             foreach (var keyValPair in m_ListenRoutineDictionary)
             {
                 keyValPair.Key.RemoveServiceEvent(tcpService);
             }
             tcpService.Dispose();
 
-            m_mutServiceDic.WaitOne();
             m_ServiceDictionary.Remove(tcpService);
             m_mutServiceDic.ReleaseMutex();
         }      
