@@ -12,8 +12,8 @@ namespace OCAPIServer
     public class TCPServer : ServerBase
     {
         /// <summary>
-        /// Guards m_ServiceDictionary, which listener and service threads both change, the clearing
-        /// of m_ListenRoutineDictionary and the Dipole client count.
+        /// Guards m_ServiceDictionary (changed by listener and service threads), the Dipole client
+        /// count and the clearing of m_ListenRoutineDictionary.
         /// </summary>
         private static Mutex m_mutServiceDic = new Mutex();
         private const int MAX_ACCEPT_NO = 4;
