@@ -38,7 +38,7 @@ namespace OCAPIServer
         /// Reserved value of the last received start packet. ProcessPacket echoes it in the reply
         /// header.
         /// </summary>
-        protected uint m_nWtfReserved;
+        protected uint m_nReserved;
         /// <summary>
         /// Command ID and payload length of the last received start packet.
         /// </summary>
@@ -264,7 +264,7 @@ namespace OCAPIServer
             uint outReturnedBufSz = DispatchPacketByFunctionID(nCommandID, out outReturnedBuf);
             // The reply carries the request's command ID and the Reserved value from the received
             // start packet.
-            PreparePackets(outReturnedBuf, outReturnedBufSz, m_nCmdID , m_nWtfReserved);
+            PreparePackets(outReturnedBuf, outReturnedBufSz, m_nCmdID , m_nReserved);
         }
 
         /// <summary>
@@ -434,7 +434,7 @@ namespace OCAPIServer
             nContentLength = (int)header.Length;
             m_nContentLength = nContentLength;
             m_nCmdID = header.CmdID;
-            m_nWtfReserved = header.Reserved;
+            m_nReserved = header.Reserved;
             if (nContentLength <= 0)
             {
                 // dumb transfer should contain a payload data.
