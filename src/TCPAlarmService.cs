@@ -21,13 +21,13 @@ namespace OCAPIServer
         /// <summary>
         /// Kept in a field so the delegate stays alive while native code holds the callback.
         /// </summary>
-        private RawCncEventHandler m_CncEventHadler;
+        private RawCncEventHandler m_CncEventHandler;
 
         public TCPAlarmService(int nPortNum):
             base(nPortNum)
         {
             //advice alarm event
-            m_CncEventHadler = new RawCncEventHandler(OnAlarmHappened);
+            m_CncEventHandler = new RawCncEventHandler(OnAlarmHappened);
             m_ServiceName = "Alarm(5568)";        
         }
 
@@ -35,7 +35,7 @@ namespace OCAPIServer
         {            
             // Registered before reading, so events during the whole connection are forwarded. The
             // cookie in m_nHandle is needed by NcUnadvise.
-            NcAdvise(m_CncEventHadler, IntPtr.Zero, ref m_nHandle);
+            NcAdvise(m_CncEventHandler, IntPtr.Zero, ref m_nHandle);
 
             TCPError lastErr = TCPError.S_OK;
             try

@@ -61,7 +61,7 @@ namespace OCAPIServer
         /// Set by the receive callback or by Shutdown. The receive loops wait on it, so Shutdown
         /// wakes a blocked read.
         /// </summary>
-        public ManualResetEvent receieveDone = new ManualResetEvent(false);
+        public ManualResetEvent receiveDone = new ManualResetEvent(false);
 
         public TCPService(int nPortNum)
         {
@@ -191,7 +191,7 @@ namespace OCAPIServer
         public void Shutdown()
         {
             m_bStoped = true;
-            receieveDone.Set();
+            receiveDone.Set();
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace OCAPIServer
             while (nReceiveSize < HEADER_SIZE)
             {
                 m_WorkSocket.BeginReceive(m_HeaderBuf, nReceiveSize, HEADER_SIZE - nReceiveSize, SocketFlags.None, new AsyncCallback(ReceiveCallBack), null);
-                receieveDone.WaitOne();
+                receiveDone.WaitOne();
                 // If the flag is false, the wait was ended by Shutdown, not by data. EndReceive is
                 // skipped and the stop check below returns ShutDown.
                 if (m_bFD_Read)
@@ -415,7 +415,7 @@ namespace OCAPIServer
                 }
                 // Reset before the next BeginReceive so the next wait blocks until its own
                 // callback fires.
-                receieveDone.Reset();
+                receiveDone.Reset();
                 if(m_bStoped)
                 {
                     return TCPError.ShutDown;
@@ -460,7 +460,7 @@ namespace OCAPIServer
             {
                 m_WorkSocket.BeginReceive(m_WorkBuffer, nReceiveSize, nContentLength - nReceiveSize,
                                          SocketFlags.None, new AsyncCallback(ReceiveCallBack), null);
-                receieveDone.WaitOne();
+                receiveDone.WaitOne();
                 if (m_bFD_Read)
                 {
                     m_bFD_Read = false;
@@ -477,7 +477,7 @@ namespace OCAPIServer
                         return TCPError.UnKnownErr;
                     }
                 }
-                receieveDone.Reset();
+                receiveDone.Reset();
                 if(m_bStoped)
                 {
                     return TCPError.ShutDown;
@@ -500,7 +500,7 @@ namespace OCAPIServer
         {
             m_AsyncResult = ar;
             m_bFD_Read = true;
-            receieveDone.Set();
+            receiveDone.Set();
         }
         #endregion
     }
