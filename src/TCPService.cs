@@ -258,10 +258,10 @@ namespace OCAPIServer
         {
             // The payload begins with the function header, and its uFuncID selects the handler.
             CTCPFunctionCmdSend_Header header = ByteArrayToStructure<CTCPFunctionCmdSend_Header>(m_WorkBuffer);
-            ushort nCommandID = header.uFuncID;
+            ushort nFuncID = header.uFuncID;
             byte[] outReturnedBuf;
 
-            uint outReturnedBufSz = DispatchPacketByFunctionID(nCommandID, out outReturnedBuf);
+            uint outReturnedBufSz = DispatchPacketByFunctionID(nFuncID, out outReturnedBuf);
             // The reply carries the request's command ID and the Reserved value from the received
             // start packet.
             PreparePackets(outReturnedBuf, outReturnedBufSz, m_nCmdID , m_nReserved);
