@@ -67,8 +67,8 @@ namespace OCAPIServer
         {
             m_nPortNum = nPortNum;
             m_WorkBuffer = new byte[MAX_BUFFER_SIZE];
-            // Room for the 12-byte header plus a full payload: 2,097,152 + 12 = 2,097,164 bytes.
-            m_SendBuffer = new byte[MAX_BUFFER_SIZE + 12];
+            // Room for the header plus a full payload.
+            m_SendBuffer = new byte[MAX_BUFFER_SIZE + HEADER_SIZE];
             m_HeaderBuf = new byte[HEADER_SIZE];
         }
         /// <summary>
@@ -310,9 +310,8 @@ namespace OCAPIServer
         /// </summary>
         protected virtual uint DispatchPacketByFunctionID(uint nFuncID, out byte[] output)
         {
-            int uRetSz = 0;
             output = null;
-            return (uint)uRetSz;
+            return 0;
         }
 
         /// <summary>
