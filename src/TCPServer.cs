@@ -31,7 +31,7 @@ namespace OCAPIServer
         public TCPServer()
             : base(EInternetProtocol.TCP)
         {
-            //Add Dipole , Alarm , Update service to list
+            //Add Dipole , Alarm , Update , FileTransfer service to list
 
             AddService(new ServiceInfo(EServiceName.Dipole, EInternetProtocol.TCP, 5566 , GetTimeOut()));
             AddService(new ServiceInfo(EServiceName.Alarm, EInternetProtocol.TCP, 5568));
